@@ -250,8 +250,8 @@ namespace Usb_Driver_Installer
 
                 IntPtr buffer = Marshal.AllocHGlobal((int)bufferSize);
 
-                // bufferSize is passed by ref, so on success it holds the number of bytes written.
-                // That value sizes buffer_bytes below.
+                // bufferSize is passed by ref, so on success it holds the number of bytes written,
+                // and on CR_BUFFER_SMALL the size needed. Capped at 2048, it sizes buffer_bytes below.
                 int getDevNodeResult = Win32Apis.CM_Get_DevNode_Registry_Property_Ex(deviceHandle, i, IntPtr.Zero, buffer, ref bufferSize, 0, machineHandle);
 
                 if (getDevNodeResult == CR_NO_SUCH_VALUE || getDevNodeResult == CR_INVALID_PROPERTY)//if they're relevant: Ignore these 2, they're output a lot on system, but either aren't applicable to devices or aren't worth fetching
@@ -266,8 +266,8 @@ namespace Usb_Driver_Installer
 
                     object value = null;
 
-                    byte[] buffer_bytes = new byte[bufferSize];
-                    Marshal.Copy(buffer, buffer_bytes, 0, (int)bufferSize);
+                    byte[] buffer_bytes = new byte[Math.Min(bufferSize, 2048)];
+                    Marshal.Copy(buffer, buffer_bytes, 0, buffer_bytes.Length);
 
                     if (getDevNodeResult == CR_SUCCESS)
                     {

@@ -43,11 +43,12 @@ namespace Usb_Driver_Installer.Tests
         }
 
         [Fact]
-        public void ReadsTheIdentityAndGivesEmptyForAMissingProperty()
+        public void ReadsTheIdentityAndGivesEmptyForAMissingOrOversizedProperty()
         {
             DeviceNode root = ReadMachine(
                 "DEVICEDESC=USB Root Hub;MFG=(Standard USB HUBs);HARDWAREID=USB\\ROOT_HUB30,USB\\ROOT_HUB;CLASS=USB",
-                "  DEVICEDESC=Port");
+                "  DEVICEDESC=Port",
+                "  DEVICEDESC=" + new string('D', 1 << 20));
 
             Assert.Equal("USB Root Hub", root.Description);
             Assert.Equal("USB Root Hub", root.ToString());
@@ -55,6 +56,7 @@ namespace Usb_Driver_Installer.Tests
             Assert.Equal("USB\\ROOT_HUB30", root.HardwareId);
             Assert.Equal("USB", root.ClassName);
             Assert.Equal(String.Empty, root.Children[0].Manufacturer);
+            Assert.Equal(String.Empty, root.Children[1].Description);
         }
 
         [Fact]
