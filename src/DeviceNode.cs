@@ -152,13 +152,12 @@ namespace Usb_Driver_Installer
             }
         }
 
-        public Win32Apis.DeviceInstallState InstallState
+        public Win32Apis.DeviceInstallState? InstallState
         {
             get
             {
-                // This unboxing cast needs the property to have been read. When it is absent,
-                // GetProperty returns String.Empty and the cast throws InvalidCastException.
-                return (Win32Apis.DeviceInstallState)GetProperty(Win32Apis.DevRegProperty.InstallState);
+                // When the property is absent, GetProperty returns String.Empty and this gives null.
+                return GetProperty(Win32Apis.DevRegProperty.InstallState) as Win32Apis.DeviceInstallState?;
             }
         }
 
@@ -208,7 +207,7 @@ namespace Usb_Driver_Installer
 
         /// <summary>
         /// Only deviceProperties is cleared. After disposal, the getters return String.Empty, and
-        /// InstallState throws.
+        /// InstallState null.
         /// </summary>
         protected virtual void Dispose(Boolean disposing)
         {

@@ -35,19 +35,8 @@ namespace DeviceTree
 
         static void Print(DeviceNode node, int depth)
         {
-            string installState;
-            try
-            {
-                installState = node.InstallState.ToString();
-            }
-            catch (InvalidCastException)
-            {
-                // The device has no install state.
-                installState = String.Empty;
-            }
-
             Console.WriteLine("{0}{1} | {2} | {3} | {4} | {5} | {6}", new string(' ', 2 * depth), node,
-                node.Manufacturer, node.HardwareId, node.ClassName, node.ClassGuid, installState);
+                node.Manufacturer, node.HardwareId, node.ClassName, node.ClassGuid, node.InstallState);
 
             foreach (DeviceNode child in node.Children)
                 Print(child, depth + 1);

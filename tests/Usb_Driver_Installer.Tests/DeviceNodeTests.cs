@@ -73,12 +73,12 @@ namespace Usb_Driver_Installer.Tests
         }
 
         [Fact]
-        public void ReadsTheInstallStateAndThrowsWhereThereIsNone()
+        public void ReadsTheInstallStateAndGivesNullWhereThereIsNone()
         {
             DeviceNode root = ReadMachine("INSTALL_STATE=2", "  DEVICEDESC=New");
 
             Assert.Equal(Win32Apis.DeviceInstallState.FailedInstall, root.InstallState);
-            Assert.Throws<InvalidCastException>(() => root.Children[0].InstallState);
+            Assert.Null(root.Children[0].InstallState);
         }
 
         [Fact]
