@@ -225,7 +225,7 @@ namespace Usb_Driver_Installer
                 uint type = 1;
                 uint length = 0;
 
-                bool status = Win32Apis.SetupDiGetDeviceRegistryProperty(deviceHandle, ref devinfo, (uint)value, out type, buffer, (uint)2048, out length);
+                bool status = Win32Apis.SetupDiGetDeviceRegistryProperty(deviceHandle, ref devinfo, (uint)value, out type, buffer, 2048, out length);
 
                 if (status)
                 {
@@ -278,7 +278,7 @@ namespace Usb_Driver_Installer
 
                             case Win32Apis.DevRegProperty.UiNumber:
                                 // Numeric properties use the first four bytes as a DWORD.
-                                value = (uint)BitConverter.ToUInt32(buffer_bytes, 0);
+                                value = BitConverter.ToUInt32(buffer_bytes, 0);
                                 break;                              
 
                             case Win32Apis.DevRegProperty.InstallState:
@@ -364,9 +364,7 @@ namespace Usb_Driver_Installer
 
         object GetProperty(Win32Apis.DevRegProperty devRegProperty)
         {
-            // The enum goes through uint before int to match the int keys the dictionary was
-            // filled with.
-            return (GetProperty((int)(uint)devRegProperty));
+            return GetProperty((int)devRegProperty);
         }
     }
 }
