@@ -261,8 +261,6 @@ namespace Usb_Driver_Installer
 
                 if (getDevNodeResult != CR_INVALID_PROPERTY)
                 {
-                    Win32Apis.DevRegProperty prop_type = (Win32Apis.DevRegProperty)i;
-
                     object value = null;
 
                     byte[] buffer_bytes = new byte[Math.Min(bufferSize, 2048)];
@@ -352,11 +350,9 @@ namespace Usb_Driver_Installer
         object GetProperty(int index)
         {
             object value;
-            bool success = deviceProperties.TryGetValue(index, out value);
-
             // A missing property gives String.Empty rather than null, so callers can call ToString
             // without a null check.
-            if (!success)
+            if (!deviceProperties.TryGetValue(index, out value))
                 return String.Empty;
 
             return value;
