@@ -173,9 +173,9 @@ namespace Usb_Driver_Installer
                 {
                     string obj_str = obj as string;
 
-                    // CR_INVALID_API is 0x20, so strings shorter than 32 characters are not parsed
-                    // and give the all-zero Guid.
-                    if (obj_str.Length >= CR_INVALID_API)
+                    // A Guid has 32 hex digits, so shorter strings are not parsed and give the
+                    // all-zero Guid.
+                    if (obj_str.Length >= 32)
                     {
                         try
                         {
