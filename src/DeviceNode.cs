@@ -296,7 +296,7 @@ namespace Usb_Driver_Installer
                                 // PtrToStringAnsi stops at the first null byte, so a multi-string
                                 // value keeps only its first entry. ClassGuid is stored here as
                                 // text and parsed later by the ClassGuid getter.
-                                value = getDevNodeResult == CR_SUCCESS ? Marshal.PtrToStringAnsi(buffer) : String.Empty;
+                                value = Marshal.PtrToStringAnsi(buffer);
                                 break;
                         }
                     }
